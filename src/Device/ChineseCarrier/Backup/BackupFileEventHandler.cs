@@ -1,0 +1,5 @@
+namespace ZALRELIN.Device.IOS.Protocols
+{
+	public delegate void BackupFileEventHandler( object sender, BackupFileEventArgs e );
+
+}

@@ -1,0 +1,10 @@
+namespace ZALRELIN.Device.IOS.Protocols
+{
+	public enum BackupFileMatchType
+	{
+		None = 0,
+		Exact,
+		Fuzzy
+	}
+
+}

@@ -1,0 +1,8 @@
+namespace ZALRELIN.Device.IOS.iTunesBackup
+{
+	internal enum FilterKind
+	{
+		Add = 0x0,
+		Del = 0x1,
+	}
+}
