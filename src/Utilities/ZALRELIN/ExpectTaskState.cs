@@ -1,0 +1,14 @@
+namespace ZALRELIN
+{
+    /// <summary>
+    /// How far AsyncTask.Start(ExpectTaskState) goes before it returns.
+    /// </summary>
+    public enum ExpectTaskState
+    {
+        /// <summary>Return as soon as the task runs on its thread.</summary>
+        Started,
+
+        /// <summary>Return when the task has finished.</summary>
+        Completed,
+    }
+}

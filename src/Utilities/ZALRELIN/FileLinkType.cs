@@ -1,0 +1,8 @@
+namespace ZALRELIN
+{
+    public enum FileLinkType
+    {
+        Hard,
+        Symbol,
+    }
+}

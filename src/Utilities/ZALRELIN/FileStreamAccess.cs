@@ -1,0 +1,9 @@
+namespace ZALRELIN
+{
+    public enum FileStreamAccess
+    {
+        Open,
+        Create,
+        OpenOrCreate,
+    }
+}

@@ -1,0 +1,8 @@
+namespace ZALRELIN.Serialization
+{
+    public enum NSPropertyListFormat
+    {
+        Xml,
+        Binary,
+    }
+}

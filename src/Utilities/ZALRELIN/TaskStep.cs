@@ -1,0 +1,11 @@
+namespace ZALRELIN
+{
+    public enum TaskStep
+    {
+        Start,
+        Confirm,
+        Unlock,
+        Replug,
+        Auth,
+    }
+}
