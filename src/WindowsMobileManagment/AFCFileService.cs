@@ -59,7 +59,7 @@ namespace ZALRELIN.Device.IOS.Protocols
                         {
                             using (System.IO.Stream destinationStream = this.destStorage.Create(FileOptions.SequentialScan))
                             {
-                                AsyncTask copytask = sourceStream.CopyToAsync(destinationStream, 524288);
+                                AsyncTask copytask = StreamUtils.CopyToAsync(sourceStream, destinationStream, 524288);
                                 result = base.ExecuteTask(copytask);
                             }
                         }
@@ -172,7 +172,7 @@ namespace ZALRELIN.Device.IOS.Protocols
                                     minBufferSize = Math.Max(minBufferSize, Math.Min(maxBufferSize, (int)(length / 20 / 4096) * 4096));
                                 }
 
-                                AsyncTask copytask = sourceStream.CopyToAsync(destStream, minBufferSize);
+                                AsyncTask copytask = StreamUtils.CopyToAsync(sourceStream, destStream, minBufferSize);
 
                                 result = base.ExecuteTask(copytask, 1d);
                                 if (result)
@@ -213,7 +213,7 @@ namespace ZALRELIN.Device.IOS.Protocols
             private string sourcePath;
             private bool copy;
 
-            public CopyItem(AFCFileService owner, string destPath, string sourcePath, bool copy, SyncCompletedHandler completed, object userState) : base(owner, destPath, null, completed, userState)
+            public CopyItem(AFCFileService owner, string destPath, string sourcePath, bool copy, SyncCompletedHandler completed, object userState) : base(owner, destPath, owner.GetFileInfo(sourcePath), completed, userState)
             {
                 this.sourcePath = sourcePath;
                 this.copy = copy;
@@ -363,7 +363,7 @@ namespace ZALRELIN.Device.IOS.Protocols
 
                     using (System.IO.Stream destStream = destFileInfo.Create())
                     {
-                        ret = srcStream.CopyToAsync(destStream).WaitDone();
+                        ret = StreamUtils.CopyToAsync(srcStream, destStream).WaitDone();
                     }
 
                     if (ret)

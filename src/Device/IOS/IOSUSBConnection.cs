@@ -553,7 +553,7 @@ namespace ZALRELIN.Device.IOS
 
                     if (waitDeviceArrivedTask == null)
                     {
-                        waitDeviceArrivedTask = DeviceListener.AddWait(device.PSN, null);
+                        waitDeviceArrivedTask = DeviceListener.AddWait(device.PSN, null, null);
                     }
 
                     result = task.WaitTaskDone(waitDeviceArrivedTask, seconds * 1000);

@@ -78,7 +78,7 @@ namespace ZALRELIN.Device.IOS.Protocols.Location
                     {
                         bool download = false;
                         int index = 0;
-                        string activeUrl = "http://downloads.example/developer/" + zipname;
+                        string activeUrl = Configuration.BaseConfig.Instance.DeveloperImageUrl + zipname;
 
                         while (!download && index < 3)
                         {

@@ -223,7 +223,7 @@ namespace ZALRELIN.Device.IOS.Protocols
 			this.WriteMbdbFileNode(
 				domain, UnixPath.Combine(suffix, filePath),
 				accessTime, modifyTime, createTime, (ulong)photo.filesize,
-				0x81A4, MbdbProtectionClass.HalfUntilUserAuthenticatesAfterBoot,
+				0x81A4, MbdbProtectionClass.AccessAfterFirstUserAuth,
 				propertyCount);
 
 			// 写入属性
@@ -323,7 +323,7 @@ namespace ZALRELIN.Device.IOS.Protocols
 			    WriteMbdbFileNode(
 				    domain, filePath, 
 				    file.LastAccessTime, file.LastWriteTime,file.CreationTime, (ulong)IFileSystemInfoHelper.GetLength(file), 
-				    0x81A4, MbdbProtectionClass.None, propertyCount);
+				    0x81A4, default(MbdbProtectionClass), propertyCount);
 		}
 
 		void WriteMbdbFileNode(

@@ -1,0 +1,10 @@
+namespace ZALRELIN.Device.Connection
+{
+    /// <summary>
+    /// The steps a connect task reports.
+    /// </summary>
+    public enum ConnectionStep
+    {
+        Complete
+    }
+}

@@ -1,0 +1,10 @@
+namespace ZALRELIN.Device.Connection
+{
+    /// <summary>
+    /// How a connection reaches its device.
+    /// </summary>
+    public enum DeviceConnectionMode
+    {
+        Normal
+    }
+}

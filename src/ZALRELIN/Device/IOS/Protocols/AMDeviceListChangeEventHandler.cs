@@ -1,0 +1,4 @@
+namespace ZALRELIN.Device.IOS.Protocols
+{
+    public delegate void AMDeviceListChangeEventHandler(AMDeviceListChangeEventArgs e);
+}

@@ -1,0 +1,11 @@
+namespace ZALRELIN.Device.Protocols
+{
+    using ZALRELIN;
+
+    public interface IFileService
+    {
+        IMutableFileInfo GetFileInfo(string path);
+
+        IMutableDirectoryInfo GetDirectoryInfo(string path);
+    }
+}
