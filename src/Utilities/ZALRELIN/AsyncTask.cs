@@ -153,10 +153,14 @@ namespace ZALRELIN
         }
 
         /// <summary>
-        /// Starts the task on a new thread; with ExpectTaskState.Completed returns only when it has finished.
+        /// Starts the task on a new thread (not with ExpectTaskState.Created); with ExpectTaskState.Completed returns only when it has finished.
         /// </summary>
         public IAsyncTask Start(ExpectTaskState taskState)
         {
+            if (taskState == ExpectTaskState.Created)
+            {
+                return this;
+            }
             this.Start();
             if (taskState == ExpectTaskState.Completed)
             {

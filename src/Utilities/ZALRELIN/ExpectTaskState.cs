@@ -10,5 +10,8 @@ namespace ZALRELIN
 
         /// <summary>Return when the task has finished.</summary>
         Completed,
+
+        /// <summary>Return without starting it: the caller prepares the task, then starts it or calls WaitDone.</summary>
+        Created,
     }
 }
