@@ -396,6 +396,7 @@ namespace ZALRELIN.Device.IOS.Protocols{
             this.Write(ZALRELIN.Common.BEBitConverter.GetBytes((ulong)item.FileLength));
             this.Write((byte)item.ProtectionClass);
             this.Write(item.PropertyCount);
+            this.WriteMbdbPropertiesNode(item.Properties);
         }
 
         private void WriteMbdbPropertiesNode(MBFileRecord.Property[] properties) {
