@@ -421,7 +421,7 @@ namespace DeviceExample
             }
             foreach (AMDeviceId id in devices)
             {
-                Console.WriteLine("device {0}: UDID {1}, product id 0x{2:x4}", id.Id, id.UDID, ProductIdOf(id.Id));
+                Console.WriteLine("device {0}: UDID {1}, product id 0x{2:x4}", id.Id, id.UDID, id.ProductId);
             }
             Console.WriteLine("devices: " + devices.Length);
             return true;
@@ -491,27 +491,7 @@ namespace DeviceExample
         // What Windows' device tree would tell the host: a started USB device with the product id usbmuxd reports.
         private static USBDeviceBaseInfo BaseInfoOf(AMDeviceId id)
         {
-            return new USBDeviceBaseInfo(id.UDID, id.UDID, new DeviceNodeInfo(id.UDID, ProductIdOf(id.Id), id.UDID));
-        }
-
-        private static ushort ProductIdOf(int deviceId)
-        {
-            using (USBMuxdClient client = new USBMuxdClient(5000))
-            {
-                usbmuxd_result code;
-                NSPropertyList plist;
-                if (client.Connect() && client.send_list_devices_packet() && client.usbmuxd_get_result(out code, out plist) && code == usbmuxd_result.OK)
-                {
-                    foreach (NSDictionary item in plist.ContentDict.TryGetArray("DeviceList", new NSArray()))
-                    {
-                        if (item.TryGetValue("DeviceID", 0) == deviceId)
-                        {
-                            return (ushort)item.TryGetDict("Properties", new NSDictionary()).TryGetValue("ProductID", 0);
-                        }
-                    }
-                }
-            }
-            return 0;
+            return new USBDeviceBaseInfo(id.UDID, id.UDID, new DeviceNodeInfo(id.UDID, id.ProductId, id.UDID));
         }
 
         private static CustomContentTypes ParseTypes(string text, out List<string> appIds)

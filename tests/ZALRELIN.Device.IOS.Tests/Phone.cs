@@ -153,7 +153,7 @@ namespace ZALRELIN.Device.IOS.Tests
             ((IDisposable)wait).Dispose();
             AMDeviceId id = DeviceListener.Devices.FindDevice(this.UDID);
             // What Windows' device tree would tell the host: a started USB device with the product id usbmuxd reports.
-            this.Connection = new IOSUSBConnection(new USBDeviceBaseInfo(id.UDID, id.UDID, new DeviceNodeInfo(id.UDID, 0x12A8, id.UDID)));
+            this.Connection = new IOSUSBConnection(new USBDeviceBaseInfo(id.UDID, id.UDID, new DeviceNodeInfo(id.UDID, id.ProductId, id.UDID)));
             this.Ready = this.Connection.WaitReady(this.Host, WaitReadyState.AllReady, IntPtr.Zero, new ConnectionOptions());
         }
 

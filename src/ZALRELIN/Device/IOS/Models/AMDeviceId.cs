@@ -9,18 +9,28 @@ namespace ZALRELIN.Device.IOS.Models
     public class AMDeviceId : IDisposable
     {
         private readonly int id;
+        private readonly ushort productId;
         private readonly string udid;
         private bool disposed;
 
         public AMDeviceId(int deviceId, ushort productId, string serialNumber, int locationId)
         {
             this.id = deviceId;
+            this.productId = productId;
             this.udid = serialNumber ?? string.Empty;
         }
 
         public int Id
         {
             get { return this.id; }
+        }
+
+        /// <summary>
+        ///     The USB product id (the host's device node carries it).
+        /// </summary>
+        public ushort ProductId
+        {
+            get { return this.productId; }
         }
 
         /// <summary>
