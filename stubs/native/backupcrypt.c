@@ -420,7 +420,7 @@ static long bplist_value_offset(const unsigned char *d, size_t n, const char *ke
     return -1;
 }
 
-static const char *xml_key_value(const char *text, const char *key)
+const char *bc_xml_key_value(const char *text, const char *key)
 {
     char tag[128];
     const char *p;
@@ -450,7 +450,7 @@ int bc_plist_get_encrypted(const char *path)
     }
     else
     {
-        const char *v = xml_key_value(d, "IsEncrypted");
+        const char *v = bc_xml_key_value(d, "IsEncrypted");
         rc = v && strncmp(v, "<true", 5) == 0;
     }
     free(d);
@@ -482,7 +482,7 @@ int bc_plist_set_encrypted(const char *path, int on)
     else
     {
         const char *value = on ? "<true/>" : "<false/>";
-        const char *v = xml_key_value(d, "IsEncrypted");
+        const char *v = bc_xml_key_value(d, "IsEncrypted");
         const char *end = NULL;
         size_t head;
 

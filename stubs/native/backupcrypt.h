@@ -27,6 +27,8 @@ int bc_store_file(const char *src, const char *dst, const char *password, unsign
 /* Decrypts src to dst; a file that does not start with "ZENC" is copied as is. */
 int bc_decrypt_file(const char *src, const char *dst, const char *password);
 /* Manifest.plist (XML or binary): 1 or 0 for IsEncrypted, -1 when it cannot be read. */
+/* The text right after <key>key</key> and its whitespace, or NULL. */
+const char *bc_xml_key_value(const char *text, const char *key);
 int bc_plist_get_encrypted(const char *path);
 int bc_plist_set_encrypted(const char *path, int on);
 

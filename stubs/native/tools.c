@@ -200,20 +200,12 @@ static void sb_xml_end(strbuf *b)
 static char *xml_string(const char *text, const char *key)
 {
     static const char *ents[] = { "&amp;", "&", "&lt;", "<", "&gt;", ">", "&quot;", "\"", "&apos;", "'" };
-    char tag[128];
     const char *p;
     char *out, *o;
     size_t i;
 
-    if (!text)
+    if (!text || !(p = bc_xml_key_value(text, key)))
         return NULL;
-    snprintf(tag, sizeof(tag), "<key>%s</key>", key);
-    p = strstr(text, tag);
-    if (!p)
-        return NULL;
-    p += strlen(tag);
-    while (*p == ' ' || *p == '\t' || *p == '\r' || *p == '\n')
-        p++;
     if (strncmp(p, "<string/>", 9) == 0)
         return strdup("");
     if (strncmp(p, "<string>", 8) != 0)
