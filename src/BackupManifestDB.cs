@@ -127,7 +127,7 @@ namespace ZALRELIN.Device.IOS.Protocols{
 
         private static bool IsAddDomain(string domain, string conditionDomain, BackupPathMatchType matchType) {
             bool hasAdd = false;
-            if (!string.IsNullOrEmpty(domain)) {
+            if (!string.IsNullOrEmpty(conditionDomain)) {
                 switch (matchType) {
                     case BackupPathMatchType.StartFuzzy:
                         hasAdd = domain.StartsWith(conditionDomain);
@@ -249,6 +249,9 @@ namespace ZALRELIN.Device.IOS.Protocols{
                 this.files.TryGetValue(fileId, out record);
                 return record;
             } else {
+                MBFileRecord record;
+                if (this.files.TryGetValue(fileId, out record) || this.removeItems != null && this.removeItems.ContainsKey(fileId))
+                    return record;
                 foreach (var item in this.GetItems()) {
                     if (string.Equals(item.FileId, fileId, StringComparison.OrdinalIgnoreCase))
                         return item;
@@ -402,8 +405,6 @@ namespace ZALRELIN.Device.IOS.Protocols{
         private void WriteMbdbPropertiesNode(MBFileRecord.Property[] properties) {
             if (properties != null) {
                 foreach (var property in properties) {
-                    if (AsyncTask.RunningIsCancelled)
-                        return;
                     this.WriteMbdbPropertyNode(property.Name, property.Value);
                 }
             }

@@ -224,8 +224,7 @@ namespace DeviceExample
                             attached = WaitDevice(host, udid) != null;
                         }
                         Console.WriteLine("device attached afterwards: " + attached);
-                        // ShutdownTask answers false for a restart or shutdown in normal mode: the device's state tells.
-                        return shutdownKind == DeviceShutdownKind.Restart ? attached : shutdownKind == DeviceShutdownKind.Shutdown ? !attached : done;
+                        return done && (shutdownKind != DeviceShutdownKind.Restart || attached);
                     }
                 case "developer":
                     {

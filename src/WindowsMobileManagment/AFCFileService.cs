@@ -46,6 +46,7 @@ namespace ZALRELIN.Device.IOS.Protocols
             protected override bool OnWork(object workUserState)
             {
                 bool result = false;
+                bool created = false;
                 if (!this.FileService.Started)
                 {
                     this.FileService.Start();
@@ -59,6 +60,7 @@ namespace ZALRELIN.Device.IOS.Protocols
                         {
                             using (System.IO.Stream destinationStream = this.destStorage.Create(FileOptions.SequentialScan))
                             {
+                                created = true;
                                 AsyncTask copytask = StreamUtils.CopyToAsync(sourceStream, destinationStream, 524288);
                                 result = base.ExecuteTask(copytask);
                             }
@@ -92,7 +94,7 @@ namespace ZALRELIN.Device.IOS.Protocols
                     }
                     finally
                     {
-                        if (!result)
+                        if (!result && created)
                         {
                             IMutableFileInfo destInfo = this.destStorage as IMutableFileInfo;
                             if (destInfo != null && destInfo.Exists)
@@ -143,6 +145,7 @@ namespace ZALRELIN.Device.IOS.Protocols
             protected override bool OnWork(object workUserState)
             {
                 bool result = false;
+                bool created = false;
 
                 if (!this.FileService.Started)
                 {
@@ -163,6 +166,7 @@ namespace ZALRELIN.Device.IOS.Protocols
 
                             using (IOSFileStream destStream = this.FileService.Create(this.destPath))
                             {
+                                created = true;
                                 // 分配一块大的Buffer. 尽量在网速块的情况下把数据往设备上推，这样不至于因为网速断或者网速慢而超时
                                 int minBufferSize = 1048576;
                                 int maxBufferSize = 2097152;
@@ -188,7 +192,7 @@ namespace ZALRELIN.Device.IOS.Protocols
                     }
                     finally
                     {
-                        if (!result)
+                        if (!result && created)
                         {
                             DeleteDeviceFile(this.destPath);
                         }
@@ -226,7 +230,7 @@ namespace ZALRELIN.Device.IOS.Protocols
                 {
                     result = base.OnWork(workUserState);
                 }
-                if (!copy)
+                if (!copy && result)
                 {
                     result &= this.FileService.DeleteFile(sourcePath);
                 }
@@ -356,9 +360,13 @@ namespace ZALRELIN.Device.IOS.Protocols
                 using (IOSFileStream srcStream = this.OpenRead(path))
                 {
                     AFCFileInfo destFileInfo = this.GetFileInfo(newPath);
+                    if (!overwrite && destFileInfo.Exists)
+                    {
+                        return false;
+                    }
                     if (!destFileInfo.Parent.Exists)
                     {
-                        destFileInfo.Create();
+                        destFileInfo.Parent.Create();
                     }
 
                     using (System.IO.Stream destStream = destFileInfo.Create())
@@ -906,7 +914,10 @@ namespace ZALRELIN.Device.IOS.Protocols
                         AFCFileSystemInfo info = this.GetItemInfo(item, AFCFileType.Unknown);
                         if (info != null)
                         {
-                            yield return info;
+                            if ((info.FileType & fileType) == info.FileType)
+                            {
+                                yield return info;
+                            }
                             if (recursive && info.FileType == FileSystemType.Directory)
                             {
                                 IEnumerable<IFileSystemInfo> items = this.GetFilesInfo(parentTask, item, fileType, string.Empty, recursive);

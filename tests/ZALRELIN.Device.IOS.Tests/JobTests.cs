@@ -122,6 +122,7 @@ namespace ZALRELIN.Device.IOS.Tests
                 {
                     Assert.Equal("Library/SMS/sms.db", db.GetItem(Sms).Path);
                     Assert.Equal(MbdbFileType.File, db.GetItem(WaPhoto).FileType);
+                    Assert.Equal(new[] { Sms }, db.SearchItems(new BackupSearchRole(null, MbdbFileType.File, "Library/SMS")).Select(r => r.FileId));
                     Assert.Equal(Directory.GetFiles(Path.Combine(p.Data, "Domains"), "*", SearchOption.AllDirectories).Length, db.GetItems().Count(r => r.FileType == MbdbFileType.File));
                 }
             });
@@ -245,7 +246,7 @@ namespace ZALRELIN.Device.IOS.Tests
             Phone.Run(p =>
             {
                 int id = p.Device.Id;
-                p.Connection.Shutdown(p.Host, DeviceShutdownKind.Restart);
+                Assert.True(p.Connection.Shutdown(p.Host, DeviceShutdownKind.Restart));
                 p.Host.Sleep(1500);
                 Assert.Null(DeviceListener.Devices.FindDevice(p.UDID));
                 Assert.True(p.Host.WaitTaskDone(DeviceListener.AddWait(p.UDID, null, null), 10000));
@@ -307,16 +308,35 @@ namespace ZALRELIN.Device.IOS.Tests
                 Assert.Equal(data.Length, fs.GetFileInfo("/Test/a.bin").Length);
                 Assert.Equal(Convert.ToHexString(SHA1.HashData(data)), fs.GetFileHash("/Test/a.bin", System.Security.Authentication.HashAlgorithmType.Sha1), StringComparer.OrdinalIgnoreCase);
                 Assert.True(fs.Copy("/Test/a.bin", "/Test/Sub/b.bin", true));
+                File.WriteAllText(Path.Combine(p.Data, "Media/Test/kept.txt"), "kept");
+                Assert.False(fs.Copy("/Test/a.bin", "/Test/kept.txt", false));
+                Assert.Equal("kept", File.ReadAllText(Path.Combine(p.Data, "Media/Test/kept.txt")));
+                Assert.True(fs.DeleteFile("/Test/kept.txt"));
                 Assert.True(fs.Rename("/Test/Sub/b.bin", "c.bin"));
                 Assert.True(fs.Move("/Test/Sub/c.bin", "/Test/d.bin"));
                 fs.MakeLink("/Test/link", "/Test/d.bin", FileSystemType.File, FileLinkType.Symbol);
                 Assert.Equal(new[] { "Sub", "a.bin", "d.bin", "link" }, fs.GetItems("/Test").Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
+                Assert.Equal(new[] { "a.bin", "d.bin" }, fs.GetFilesInfo(null, "/Test", FileSystemType.File, false).Select(i => i.Name).OrderBy(n => n, StringComparer.Ordinal));
                 Assert.True(fs.GetFile("/Test/d.bin", back, null, null).WaitDone());
                 Assert.Equal(data, File.ReadAllBytes(back));
+                Assert.False(fs.GetFile("/Test/none", back, null, null).WaitDone());
+                Assert.False(fs.PutFile("/Test/d.bin", Path.Combine(p.Dir, "none"), null, null).WaitDone());
+                Assert.True(File.Exists(back) && fs.FileExists("/Test/d.bin"));
                 Assert.True(fs.DeleteFile("/Test/a.bin"));
                 Assert.True(fs.DeleteDirectory("/Test/Sub"));
                 Assert.False(File.Exists(Path.Combine(p.Data, "Media/Test/a.bin")));
                 Assert.False(fs.GetItemInfo("/Test/none", AFCFileType.Unknown).Exists);
+                // A move cancelled while it copies keeps its source.
+                File.WriteAllBytes(local, new byte[32 << 20]);
+                Assert.True(fs.PutFile("/Test/big.bin", local, null, null).WaitDone());
+                AsyncTask move = (AsyncTask)fs.MoveFile("/Test/big.bin", "/Test/moved.bin", false, null, null);
+                for (int i = 0; i < 10000 && !File.Exists(Path.Combine(p.Data, "Media/Test/moved.bin")); i++)
+                {
+                    System.Threading.Thread.Sleep(1);
+                }
+                move.Cancel();
+                Assert.False(move.WaitDone());
+                Assert.True(File.Exists(Path.Combine(p.Data, "Media/Test/big.bin")));
                 NSDictionary info;
                 Assert.Equal(AFCErrorCode.Success, fs.GetDeviceInfo(out info));
                 Assert.True(info.TryGetValue("FSTotalBytes", 0L) > 0);

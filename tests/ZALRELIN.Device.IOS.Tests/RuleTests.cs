@@ -70,15 +70,41 @@ namespace ZALRELIN.Device.IOS.Tests
             MBFileRecord tagged = Record("HomeDomain", "Library/tagged");
             tagged.PropertyCount = 1;
             tagged.Properties = new[] { new MBFileRecord.Property { Name = "com.apple.assetsd.UUID", Value = new byte[] { 1, 2, 3 } } };
-            using (BackupManifestMBDB db = new BackupManifestMBDB(Path.Combine(Backup(tagged, Sample[0]), "Manifest.mbdb"), false))
+            MBFileRecord created = MBFileRecord.CreateFile("HomeDomain", "Library/created", Time, Time, Time, 0, MbdbProtectionClass.Complete, 0);
+            string saved = null;
+            // A task cancelled while it saves the manifest still writes whole records.
+            Assert.False(AsyncTask.NewTask<object>("save", (task, state) => { task.Cancel(); saved = Backup(tagged, Sample[0], created); return false; }, null, null, null).WaitDone());
+            using (BackupManifestMBDB db = new BackupManifestMBDB(Path.Combine(saved, "Manifest.mbdb"), false))
             {
                 MBFileRecord read = db.GetItems().Single(r => r.Path == "Library/tagged");
                 Assert.Equal("com.apple.assetsd.UUID", read.Properties[0].Name);
                 Assert.Equal(new byte[] { 1, 2, 3 }, read.Properties[0].Value);
+                Assert.Equal(MbdbProtectionClass.Complete, db.GetItem(created.FileId).ProtectionClass);
             }
             string bad = Path.Combine(Phone.NewDir(), "Manifest.mbdb");
             File.WriteAllBytes(bad, Encoding.ASCII.GetBytes("mbdb\u0004\u0000"));
             Assert.Throws<Exception>(() => new BackupManifestMBDB(bad, false).GetItems().ToList());
+        }
+
+        [Fact]
+        public void ManifestDbArchive_ClassPointsAtMBFileAndKeepsLinkTarget()
+        {
+            MBFileRecord[] records = Sample.Append(Record("HomeDomain", "Library/bare-link", 0xA1FF)).ToArray();
+            foreach (MBFileRecord record in records)
+            {
+                NSArray objects = (NSArray)NSPropertyList.FromStream(new MemoryStream(record.GetProperties())).ContentDict["$objects"];
+                int mbfile = objects.FindIndex(o => o is NSDictionary d && "MBFile".Equals(d.TryGetString("$classname")));
+                Assert.Equal(new NSUID(mbfile), ((NSDictionary)objects[1])["$class"]);
+            }
+            string file = Path.Combine(Phone.NewDir(), "Manifest.db");
+            using (IBackupManifestDB db = BackupManifestDB.Create(file, true))
+            {
+                db.UpdateItems(records);
+            }
+            using (IBackupManifestDB db = BackupManifestDB.Create(file, false))
+            {
+                Assert.Equal("/var/mobile/x", db.GetItem(Phone.FileId("HomeDomain", "Library/link")).LinkTarget);
+            }
         }
 
         [Fact]
@@ -91,6 +117,8 @@ namespace ZALRELIN.Device.IOS.Tests
                 db.BeginUpdate();
                 db.DeleteItem(sms);
                 db.UpdateItem(Record("HomeDomain", "Library/new.txt"));
+                Assert.Null(db.GetItem(sms));
+                Assert.NotNull(db.GetItem(Phone.FileId("HomeDomain", "Library/new.txt")));
                 Assert.Null(db.Files.GetValueOrDefault(sms));
                 db.EndUpdate();
             }
@@ -112,6 +140,7 @@ namespace ZALRELIN.Device.IOS.Tests
         [InlineData("Domain", BackupPathMatchType.EndFuzzy, MbdbFileType.All, ".db", null, 1)]
         [InlineData("WhatsApp", BackupPathMatchType.EndFuzzy, MbdbFileType.File, null, "JPG", 1)]
         [InlineData("HomeDomain", BackupPathMatchType.Exact, MbdbFileType.All, null, "plist", 0)]
+        [InlineData(null, BackupPathMatchType.StartFuzzy, MbdbFileType.File, "Library", null, 1)]
         public void Mbdb_SearchMatchesDomainTypePathAndExtension(string domain, BackupPathMatchType domainMatch, MbdbFileType type, string path, string ext, int count)
         {
             BackupSearchRole role = new BackupSearchRole(domain, type, path, ext == null ? null : new[] { ext }) { DomainMatchType = domainMatch };

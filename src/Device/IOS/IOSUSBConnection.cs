@@ -52,7 +52,8 @@ namespace ZALRELIN.Device.IOS
                                 case DeviceShutdownKind.Restart:
                                 case DeviceShutdownKind.Shutdown:
 
-                                    if (amdevice.Reboot(this.kind))
+                                    bResutl = amdevice.Reboot(this.kind);
+                                    if (bResutl)
                                         this.connection.DoEject(this, EjectDeviceOptions.Normal);
 
                                     if (this.kind == DeviceShutdownKind.Shutdown)
@@ -61,7 +62,7 @@ namespace ZALRELIN.Device.IOS
                                         {
                                             this.Sleep(500);
                                             if (this.IsCancelled || !amdevice.IsArrived)
-                                                return false;
+                                                return bResutl && !this.IsCancelled;
 
                                             if (i > 60 * 2)
                                                 return false;

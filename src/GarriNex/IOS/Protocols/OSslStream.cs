@@ -187,7 +187,7 @@ namespace ZALRELIN.Device.IOS
                             int result = Native.SSL_write(ssl, (IntPtr)(pbuffer + write), count - write);
                             if (result <= 0)
                             {
-                                break;
+                                throw new OpenSslException();
                             }
                             write += result;
                         }

@@ -325,7 +325,7 @@ namespace ZALRELIN.Device.IOS.Protocols
             foreach (BackupSearchRole condition in conditions)
             {
                 if ((record.FileType & condition.SearchType) == record.FileType
-                    && (string.IsNullOrEmpty(record.Domain) || IsMatch(record.Domain, condition.Domain ?? string.Empty, condition.DomainMatchType))
+                    && (string.IsNullOrEmpty(condition.Domain) || IsMatch(record.Domain ?? string.Empty, condition.Domain, condition.DomainMatchType))
                     && (string.IsNullOrEmpty(condition.RelativePath) || IsMatch(record.Path ?? string.Empty, condition.RelativePath, condition.PathMatchType))
                     && HasExtension(record.Path, condition.Extensions))
                 {

@@ -148,7 +148,6 @@ namespace ZALRELIN.Device.IOS.Protocols
             switch (this.FileType)
             {
                 case MbdbFileType.File:
-                case MbdbFileType.Symlink:
                     if (!string.IsNullOrEmpty(this.DataHash))
                     {
                         if (this.NeedNSData)
@@ -165,6 +164,9 @@ namespace ZALRELIN.Device.IOS.Protocols
                         fileClass = 3;
                     }
                     break;
+                case MbdbFileType.Symlink:
+                    fileClass = this.LinkTarget != null ? 4 : 3;
+                    break;
                 case MbdbFileType.Folder:
                     fileClass = 3;
                     break;
@@ -176,13 +178,13 @@ namespace ZALRELIN.Device.IOS.Protocols
             NSDictionary info = new NSDictionary();
             info.Add("$class", mbclass);
             info.Add("Birth", (uint)this.TimeCreated.ToEpoch1970());
-            if (!string.IsNullOrEmpty(this.DataHash))
+            if (!string.IsNullOrEmpty(this.DataHash) || this.FileType == MbdbFileType.Symlink)
             {
                 if (this.FileType == MbdbFileType.File)
                 {
                     info.Add("Digest", null_value);
                 }
-                else if (this.FileType == MbdbFileType.Symlink)
+                else if (this.FileType == MbdbFileType.Symlink && this.LinkTarget != null)
                 {
                     info.Add("Target", null_value);
                 }
@@ -382,7 +384,7 @@ namespace ZALRELIN.Device.IOS.Protocols
                 Domain = domain,
                 Path = path,
                 Mode = 33188,
-                ProtectionClass = MbdbProtectionClass.AccessAfterFirstUserAuth,
+                ProtectionClass = protectionClass,
                 inode = ++maxinode,
             };
         }
@@ -471,6 +473,7 @@ namespace ZALRELIN.Device.IOS.Protocols
             this.TimeModified = ((double)decoder.DecodeInt64("LastModified", 0)).DateTimeFrom1970();
             this.TimeAccess = ((double)decoder.DecodeInt64("LastStatusChange", 0)).DateTimeFrom1970();
             this.Path = decoder.DecodeString("RelativePath");
+            this.LinkTarget = decoder.DecodeString("Target");
             this.hashData = decoder.DecodeBytes("Digest", null);
             var eObj = decoder.DecodeObject<NSMutableData>("ExtendedAttributes");
             if (eObj != null)

@@ -49,7 +49,7 @@ namespace ZALRELIN.Device.IOS.Protocols.Location
                                 else if (dict.ToString().Contains("ReceiveBytesAck"))
                                 {
                                     int size = 32768;
-                                    using (FileStream stream = new FileStream(developerImage, FileMode.Open))
+                                    using (FileStream stream = new FileStream(developerImage, FileMode.Open, FileAccess.Read))
                                     {
                                         int position = 0;
                                         while (position < disklength)
