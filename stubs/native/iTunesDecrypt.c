@@ -1,5 +1,5 @@
 /* Stand-in for the maker's native library "iTunesDecrypt" (libiTunesDecrypt.so), imported by
- * src/iOSDataManager/iOSManageLib/Backup/iTunesEncryptTask.cs. It encrypts and decrypts a backup
+ * src/ZALRELIN/Device/IOS/iTunesBackup/iTunesEncryptTask.cs. It encrypts and decrypts a backup
  * folder with a password in the scheme of backupcrypt.h (the one the FakeIPhone stand-in uses), not
  * in iTunes' own format.
  * Return codes: 0 done, 1 empty password, 2 wrong password, 3 cancelled, 4 not a backup folder,

@@ -1,5 +1,5 @@
 /* Stand-in for the maker's native library "tools" (libtools.so), imported by
- * src/Device/IOS/Protocols/ThirdTools.cs (BackupToolTask, RestoreToolTask). Instead of talking to a
+ * src/ZALRELIN/Device/IOS/Protocols/ThirdTools.cs (BackupToolTask, RestoreToolTask). Instead of talking to a
  * device it backs up and restores the FakeIPhone stand-in's data folder, whose path is in the
  * environment variable FAKEIPHONE_DATA (identity in Device.plist, backup password in State.plist,
  * content in Domains/<Domain>/<relative path>). A backup is an iOS 9 style folder: Info.plist,
@@ -734,7 +734,7 @@ static char *mbdb_field(const unsigned char *d, size_t n, size_t *pos, int *bad)
     return s;
 }
 
-/* Reads Manifest.mbdb as BackupManifestMBDB (src/BackupManifestDB.cs) writes it. */
+/* Reads Manifest.mbdb as BackupManifestMBDB (src/ZALRELIN/Device/IOS/Protocols/BackupManifestMBDB.cs) writes it. */
 static int parse_mbdb(const unsigned char *d, size_t n, record **out, size_t *count)
 {
     record *items = NULL;
