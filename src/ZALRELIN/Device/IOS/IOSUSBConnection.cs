@@ -491,9 +491,9 @@ namespace ZALRELIN.Device.IOS
                 return false;
 
             Loger.WriteLine("[DC_IOSCOT] start listen and wait.", LogLevel.Write);
-            int eg = 0;
+            int listenFailures = 0;
 
-            int wg = 0;
+            int waitFailures = 0;
             int seconds = 5;
 
             IAsyncTask waitDeviceArrivedTask = null;
@@ -508,21 +508,21 @@ namespace ZALRELIN.Device.IOS
                     if (!result)
                     {
                         DeviceListener.Stop();
-                        eg++;
-                        Loger.WriteLine("[DC_IOSCOT] service_listen, try Times: " + eg, LogLevel.Write);
-                        if (eg < 3)
+                        listenFailures++;
+                        Loger.WriteLine("[DC_IOSCOT] service_listen, try Times: " + listenFailures, LogLevel.Write);
+                        if (listenFailures < 3)
                         {
                             Thread.Sleep(2000);
                             continue;
                         }
-                        else if (eg < 5)
+                        else if (listenFailures < 5)
                         {
                             result = InitService(task, wndOwner);
                             Loger.WriteLine("[DC_IOSCOT] service_listen M2: " + result.ToString(), LogLevel.Write);
                             Thread.Sleep(3000);
                             continue;
                         }
-                        else if (eg < 8)
+                        else if (listenFailures < 8)
                         {
                             Loger.WriteLine("[DC_IOSCOT] service_listen M3 start ", LogLevel.Write);
                             RestartService(task, wndOwner);
@@ -537,7 +537,7 @@ namespace ZALRELIN.Device.IOS
                         }
                     }
 
-                    eg = 0;
+                    listenFailures = 0;
 
                     Loger.WriteLine("[DC_IOSCOT] wait ready STEP_2", LogLevel.Write);
                     if (this.DeviceInfo.PSN != device.PSN)
@@ -562,13 +562,13 @@ namespace ZALRELIN.Device.IOS
 
                     if (!result)
                     {
-                        wg++;
-                        Loger.WriteLine("[DC_IOSCOT] wait_device Times: " + wg, LogLevel.Write);
-                        if (wg < 2)
+                        waitFailures++;
+                        Loger.WriteLine("[DC_IOSCOT] wait_device Times: " + waitFailures, LogLevel.Write);
+                        if (waitFailures < 2)
                         {
                             continue;
                         }
-                        else if (wg < 5)
+                        else if (waitFailures < 5)
                         {
                             try
                             {
@@ -584,7 +584,7 @@ namespace ZALRELIN.Device.IOS
                                 this.EndPreventEvents(true);
                             }
                         }
-                        else if (wg < 8)
+                        else if (waitFailures < 8)
                         {
                             Loger.WriteLine("[DC_IOSCOT] wait_device M3 start", LogLevel.Write);
                             //监听服务重启               

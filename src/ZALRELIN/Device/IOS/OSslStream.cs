@@ -79,10 +79,10 @@ namespace ZALRELIN.Device.IOS
 
             X509Certificate2 x509 = (X509Certificate2)clientCertificates[0];
 
-            byte[] arrPublicKey = CertificateUtils.MakeCertificatePEM(x509.Export(X509ContentType.Cert));
-            IntPtr ptrPublicKey = Native.BIO_new_mem_buf(arrPublicKey, arrPublicKey.Length);
-            Native.PEM_read_bio_X509(ptrPublicKey, out var cert, null, IntPtr.Zero);
-            Native.BIO_free(ptrPublicKey);
+            byte[] arrCertificate = CertificateUtils.MakeCertificatePEM(x509.Export(X509ContentType.Cert));
+            IntPtr ptrCertificate = Native.BIO_new_mem_buf(arrCertificate, arrCertificate.Length);
+            Native.PEM_read_bio_X509(ptrCertificate, out var cert, null, IntPtr.Zero);
+            Native.BIO_free(ptrCertificate);
 
             if (Native.SSL_CTX_use_certificate(pCtx, cert) != 1)
             {

@@ -399,8 +399,8 @@ namespace ZALRELIN.Device.IOS
                     Sleep(200);
                     if (connection.DoFixOffline(this, true))
                     {
-                        int timeout = Environment.TickCount;
-                        while (!ret && Environment.TickCount - timeout < 60000)
+                        int startedTime = Environment.TickCount;
+                        while (!ret && Environment.TickCount - startedTime < 60000)
                         {
                             connection.DeviceInfo.DeviceNode.Refresh(true);
                             wpd = connection.DeviceInfo.DeviceNode.WpdNode;
@@ -418,8 +418,8 @@ namespace ZALRELIN.Device.IOS
 
         private bool WaitUnlock()
         {
-            bool method = true;
-            while (CanContinue && (method = device.Info.PasswordProtected))
+            bool passwordProtected = true;
+            while (CanContinue && (passwordProtected = device.Info.PasswordProtected))
             {
                 connection.Status = DeviceConnectionStatus.PasswordProtected;
                 if (connection.TipStatus != DeviceConnectionTipStatus.UnlockIgnored &&
@@ -430,7 +430,7 @@ namespace ZALRELIN.Device.IOS
                 }
                 Sleep(250);
             }
-            return !method;
+            return !passwordProtected;
         }
 
         public USBDeviceBaseInfo DeviceInfo

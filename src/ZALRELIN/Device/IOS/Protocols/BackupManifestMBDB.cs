@@ -196,11 +196,11 @@ namespace ZALRELIN.Device.IOS.Protocols{
             record.Recordlen = 0;
             record.Position = reader.BaseStream.Position;
             int nLen = 0;
-            record.Domain = this.getS(reader, out nLen);
-            record.Path = this.getS(reader, out nLen);
-            record.LinkTarget = this.getS(reader, out nLen);
-            record.hashData = getData(reader, out nLen);
-            record.alwaysNull = getD(reader, out nLen);
+            record.Domain = this.ReadString(reader, out nLen);
+            record.Path = this.ReadString(reader, out nLen);
+            record.LinkTarget = this.ReadString(reader, out nLen);
+            record.hashData = ReadData(reader, out nLen);
+            record.alwaysNull = ReadStringOrHex(reader, out nLen);
             reader.Read(buffer, 0, 40);
             record.Mode = ZALRELIN.Common.BEBitConverter.ToUInt16(buffer, 0);
             record.FileType = GetBackupFileType(record.Mode);
@@ -219,8 +219,8 @@ namespace ZALRELIN.Device.IOS.Protocols{
             }
             record.Properties = new MBFileRecord.Property[record.PropertyCount];
             for (int i = 0; i < record.PropertyCount; i++) {
-                record.Properties[i].Name = this.getS(reader, out nLen);
-                record.Properties[i].Value = getData(reader, out nLen);
+                record.Properties[i].Name = this.ReadString(reader, out nLen);
+                record.Properties[i].Value = ReadData(reader, out nLen);
             }
 
             record.Key = BackupService.GetBackupFileId(record.Domain, record.Path);
@@ -317,62 +317,62 @@ namespace ZALRELIN.Device.IOS.Protocols{
             return recordtype;
         }
 
-        private string getS(System.IO.BEBinaryReader reader, out int nLen) {
+        private string ReadString(System.IO.BEBinaryReader reader, out int nLen) {
             nLen = 0;
-            var b1 = reader.ReadUInt16();
+            var length = reader.ReadUInt16();
             nLen += 2;
-            if (b1 == 0xffff) {
+            if (length == 0xffff) {
                 return null;
             }
-            byte[] buffer = new byte[b1];
-            reader.Read(buffer, 0, b1);
+            byte[] buffer = new byte[length];
+            reader.Read(buffer, 0, length);
 
-            nLen += b1;
-            var value = System.Text.Encoding.UTF8.GetString(buffer, 0, b1);
-            var domain = string.Empty;
+            nLen += length;
+            var value = System.Text.Encoding.UTF8.GetString(buffer, 0, length);
+            var normalized = string.Empty;
             try {
-                domain = value.Normalize(System.Text.NormalizationForm.FormC);
+                normalized = value.Normalize(System.Text.NormalizationForm.FormC);
             } catch {
-                domain = value;
+                normalized = value;
             }
-            return domain;
+            return normalized;
         }
 
-        private static byte[] getData(System.IO.BEBinaryReader reader, out int nLen) {
+        private static byte[] ReadData(System.IO.BEBinaryReader reader, out int nLen) {
             nLen = 0;
             byte[] buffer = null;
-            UInt16 b1 = reader.ReadUInt16();
+            UInt16 length = reader.ReadUInt16();
             nLen += 2;
-            if (b1 == 0xffff) {
+            if (length == 0xffff) {
                 return null;
             }
-            nLen += b1;
-            buffer = new byte[b1];
-            reader.Read(buffer, 0, b1);
+            nLen += length;
+            buffer = new byte[length];
+            reader.Read(buffer, 0, length);
             return buffer;
         }
 
-        private static string getD(System.IO.BEBinaryReader reader, out int nLen) {
+        private static string ReadStringOrHex(System.IO.BEBinaryReader reader, out int nLen) {
             nLen = 0;
-            var b1 = reader.ReadUInt16();
+            var length = reader.ReadUInt16();
             nLen += 2;
-            if (b1 == 0xffff) {
+            if (length == 0xffff) {
                 return null;
             }
-            byte[] buffer = new byte[b1];
-            reader.Read(buffer, 0, b1);
+            byte[] buffer = new byte[length];
+            reader.Read(buffer, 0, length);
 
-            nLen += b1;
+            nLen += length;
 
             int i = 0;
-            for (i = 0; i < b1; i++) {
+            for (i = 0; i < length; i++) {
                 if ((buffer[i] < 0x20) || (buffer[i] >= 0x80))
                     break;
             }
-            if (i == b1) {
-                return System.Text.Encoding.UTF8.GetString(buffer, 0, b1);
+            if (i == length) {
+                return System.Text.Encoding.UTF8.GetString(buffer, 0, length);
             }
-            return System.ByteArrayHelper.ToHexString(buffer, 0, b1, true);
+            return System.ByteArrayHelper.ToHexString(buffer, 0, length, true);
         }
 
         private void WriteMbdbFileNode(MBFileRecord item) {

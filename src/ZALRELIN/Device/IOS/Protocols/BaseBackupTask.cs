@@ -889,16 +889,16 @@ namespace ZALRELIN.Device.IOS.Protocols {
 						}
 					}
 				} else if (isIOS10) {
-					var dict2 = new Dictionary<string, int>();
+					var addedSubDirs = new Dictionary<string, int>();
 					foreach (var item in files.Values) {
 						if (IsCancelled) {
 							return;
 						}
 						if (item.FileType == MbdbFileType.File) {
 							string subDirName = source.PathUtils.Combine(dirName, item.Key.Substring(0, 2));
-							if (!dict2.ContainsKey(subDirName)) {
+							if (!addedSubDirs.ContainsKey(subDirName)) {
 								dict[subDirName] = GetContentDirInfo(subDirName);
-								dict2[subDirName] = 1;
+								addedSubDirs[subDirName] = 1;
 							}
 						}
 					}

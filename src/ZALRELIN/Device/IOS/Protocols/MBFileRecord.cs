@@ -173,7 +173,7 @@ namespace ZALRELIN.Device.IOS.Protocols
             }
 
             NSUID mbclass = new NSUID(fileClass);
-            NSUID null_value = new NSUID(3);
+            NSUID digestOrTarget = new NSUID(3);
             NSUID fullpath = new NSUID(2);
             NSDictionary info = new NSDictionary();
             info.Add("$class", mbclass);
@@ -182,11 +182,11 @@ namespace ZALRELIN.Device.IOS.Protocols
             {
                 if (this.FileType == MbdbFileType.File)
                 {
-                    info.Add("Digest", null_value);
+                    info.Add("Digest", digestOrTarget);
                 }
                 else if (this.FileType == MbdbFileType.Symlink && this.LinkTarget != null)
                 {
-                    info.Add("Target", null_value);
+                    info.Add("Target", digestOrTarget);
                 }
             }
             if (NeedFlags)
@@ -433,7 +433,7 @@ namespace ZALRELIN.Device.IOS.Protocols
         public void EncodeWithCoder(INSCoder coder)
         {            
             long time = (long)TimeModified.ToEpoch1970();
-            long correlTime = (long)TimeCreated.ToEpoch1970();
+            long birthTime = (long)TimeCreated.ToEpoch1970();
             long lastTime = (long)TimeAccess.ToEpoch1970();
             if (lastTime == 0)
             {
@@ -444,7 +444,7 @@ namespace ZALRELIN.Device.IOS.Protocols
             coder.EncodeString(Path, "RelativePath");
             coder.EncodeInt(GroupId, "GroupID");
             coder.EncodeInt64(lastTime, "LastStatusChange");
-            coder.EncodeInt64(correlTime, "Birth");
+            coder.EncodeInt64(birthTime, "Birth");
             coder.EncodeInt64(FileLength, "Size");
             coder.EncodeInt64(inode, "InodeNumber");
             coder.EncodeInt(Mode, "Mode");

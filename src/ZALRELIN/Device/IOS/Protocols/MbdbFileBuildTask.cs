@@ -192,7 +192,7 @@ namespace ZALRELIN.Device.IOS.Protocols
 				return;
 		}
 
-		void WriteMbdbCameraRollFileNode(string domain, string suffix, CameraDB.PhotoInfo photo, string dbRebuildUuid, bool useFileTime)
+		void WriteMbdbCameraRollFileNode(string domain, string prefix, CameraDB.PhotoInfo photo, string dbRebuildUuid, bool useFileTime)
 		{
 			string filePath = UnixPath.Combine(photo.directory, photo.filename);
 
@@ -221,7 +221,7 @@ namespace ZALRELIN.Device.IOS.Protocols
 
 			// 写入文件节点
 			this.WriteMbdbFileNode(
-				domain, UnixPath.Combine(suffix, filePath),
+				domain, UnixPath.Combine(prefix, filePath),
 				accessTime, modifyTime, createTime, (ulong)photo.filesize,
 				0x81A4, MbdbProtectionClass.AccessAfterFirstUserAuth,
 				propertyCount);
@@ -310,9 +310,9 @@ namespace ZALRELIN.Device.IOS.Protocols
 		/// <summary>
 		/// 建立文件节点
 		/// </summary>
-		void WriteMbdbFileNode(string domain, string suffix, IFileSystemInfo file, int propertyCount)
+		void WriteMbdbFileNode(string domain, string prefix, IFileSystemInfo file, int propertyCount)
 		{
-			string filePath = UnixPath.Combine(suffix, file.FullName);
+			string filePath = UnixPath.Combine(prefix, file.FullName);
 
 			if (file.FileType == FileSystemType.Directory)
 				WriteMbdbFileNode(

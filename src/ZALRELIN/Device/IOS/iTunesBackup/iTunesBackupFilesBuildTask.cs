@@ -43,8 +43,8 @@ namespace ZALRELIN.Device.IOS.iTunesBackup
             CreateStatusPlist();
             CreateBackupManifestPlist();
             SetMbdbRecordProperties(bManifestDB, FilterRecords);
-            PurplebuddyMbdbBuildTask farmhandTask = new PurplebuddyMbdbBuildTask(Device, bManifestDB, FilterRecords, localsource, null, null);
-            ExecuteTask(farmhandTask, 0.0D);
+            PurplebuddyMbdbBuildTask purplebuddyTask = new PurplebuddyMbdbBuildTask(Device, bManifestDB, FilterRecords, localsource, null, null);
+            ExecuteTask(purplebuddyTask, 0.0D);
 
             KvsDbMbdbBuildTask kvsdbTask = new KvsDbMbdbBuildTask(Device, FilterRecords, localsource, null, null);
             ExecuteTask(kvsdbTask, 0.0D);
@@ -122,25 +122,25 @@ namespace ZALRELIN.Device.IOS.iTunesBackup
         {
             try
             {
-                string code = string.Empty;
+                string backupKeyBag = string.Empty;
                 NSDictionary root = new NSDictionary();
                 NSDictionary appinfo = new NSDictionary();
                 root.Add("Applications", appinfo);
                 if (Device.Info.ProductVersion.Major >= 8)
                 {
-                    NSDictionary safaricode = new NSDictionary();
-                    appinfo.Add("com.apple.mobilesafari", safaricode);
-                    safaricode.Add("CFBundleIdentifier", "com.apple.mobilesafari");
-                    safaricode.Add("CFBundleVersion", "600.1");
-                    safaricode.Add("ContainerContentClass", "Data/Application");
-                    safaricode.Add("Path", "/Applications/MobileSafari.app");
+                    NSDictionary safariinfo = new NSDictionary();
+                    appinfo.Add("com.apple.mobilesafari", safariinfo);
+                    safariinfo.Add("CFBundleIdentifier", "com.apple.mobilesafari");
+                    safariinfo.Add("CFBundleVersion", "600.1");
+                    safariinfo.Add("ContainerContentClass", "Data/Application");
+                    safariinfo.Add("Path", "/Applications/MobileSafari.app");
 
                     if (Device.Info.ProductVersion.Major >= 9)
                     {
-                        NSDictionary notescode = new NSDictionary();
-                        appinfo.Add("group.com.apple.notes", notescode);
-                        notescode.Add("CFBundleIdentifier", "group.com.apple.notes");
-                        notescode.Add("ContainerContentClass", "Shared/AppGroup");
+                        NSDictionary notesinfo = new NSDictionary();
+                        appinfo.Add("group.com.apple.notes", notesinfo);
+                        notesinfo.Add("CFBundleIdentifier", "group.com.apple.notes");
+                        notesinfo.Add("ContainerContentClass", "Shared/AppGroup");
                     }
                 }
 
@@ -169,7 +169,7 @@ namespace ZALRELIN.Device.IOS.iTunesBackup
                     AddAppManifestPlistDictNode(appinfo, "jp.naver.line", "group.com.linecorp.line");
                 }
                 
-                code = "VkVSUwAAAAQAAAADVFlQRQAAAAQAAAABVVVJRAAAABA3inHV9cdF3IvQHNRXYGWwSE1DSwAAACgAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAV1JBUAAAAAQAAAAAU0FMVAAAABQlcERi6tJpifVFj0kF9CHEpa61RklURVIAAAAEAAAnEFVVSUQAAAAQM304zYbSTmyv6+q1OzQKXkNMQVMAAAAEAAAAC1dSQVAAAAAEAAAAA0tUWVAAAAAEAAAAAFdQS1kAAAAoVkEkJkpH1gU6UACDhsZyvwAFVAMHJrpE8oTzYJ8wz+gWwFA0Qi1TFFVVSUQAAAAQBySNuI3OS8uUmXC1OweJiUNMQVMAAAAEAAAACldSQVAAAAAEAAAAA0tUWVAAAAAEAAAAAFdQS1kAAAAovT15SeSvXLhHZ0G/dIswGk68WjbL5qm1Tq5gxYcNY8YNWNYwoBtFT1VVSUQAAAAQCXNFRRtRTIu4AvWgs4DXVENMQVMAAAAEAAAACVdSQVAAAAAEAAAAA0tUWVAAAAAEAAAAAFdQS1kAAAAogpfe0FNVV02SWH21P7t/K3EKtde/zcliy0AhOdaUuwM4xOE3HsbQG1VVSUQAAAAQjth+7XsbTtqOEOOaAmB2UUNMQVMAAAAEAAAACFdSQVAAAAAEAAAAA0tUWVAAAAAEAAAAAFdQS1kAAAAoX+QmShPZUGn9EeakfiYNLSd0fTZKiTQ+0BNbd5Lm2qi4A+n89e8ncFVVSUQAAAAQzIJAaF87SY6mVfgXSL7dUkNMQVMAAAAEAAAAB1dSQVAAAAAEAAAAA0tUWVAAAAAEAAAAAFdQS1kAAAAo7HkdWdEvgvgNfm7hVjncZJHJSFVyKPXfkz9nZKpB6IodmvkURrBw8lVVSUQAAAAQRJwq/oevQPm30SGJSMg8JUNMQVMAAAAEAAAABldSQVAAAAAEAAAAA0tUWVAAAAAEAAAAAFdQS1kAAAAoRFKLUVKWM5oFimCR/fc0rK+oQCniuP/ubg0T/OuGQt47t83gHMWb4FVVSUQAAAAQuZ4e7mwYSaqESNr5RFZg10NMQVMAAAAEAAAABVdSQVAAAAAEAAAAA0tUWVAAAAAEAAAAAFdQS1kAAAAosG+sKCJMVQNPb65BG3cSEtLankhg6ZKNvluQ/xQ1an59OkN1EA5JDlVVSUQAAAAQQVc69M4SQOKhY0YW8pJ2LENMQVMAAAAEAAAABFdSQVAAAAAEAAAAAktUWVAAAAAEAAAAAFdQS1kAAAAodfjViaYeYP6ATsyNQZ2kAnq0VuFZoOIFiiz+Y9mUaAB+GPAbDNtM31VVSUQAAAAQUNVQg1WgRGO3+9wkNpkblkNMQVMAAAAEAAAAA1dSQVAAAAAEAAAAAktUWVAAAAAEAAAAAFdQS1kAAAAoB2WgXif6XPOmqf76Zv0lYrJ9CSIsrAUM00Wo2stYGVMEuUF8aY83ClVVSUQAAAAQp8mg/NjzTl+N4RTN2Js6TkNMQVMAAAAEAAAAAldSQVAAAAAEAAAAAktUWVAAAAAEAAAAAFdQS1kAAAAo9uqlzbojfNDoT1gU7rpbPLj7+xycZ+IJiFqwyWa9R6e54HvMOqznUFVVSUQAAAAQlT2QXhW+R3uwu0/fcjX22kNMQVMAAAAEAAAAAVdSQVAAAAAEAAAAAktUWVAAAAAEAAAAAFdQS1kAAAAo1ckh/fHntDXbmX9tN6O0r7MVNKth2HtWCTY+R9cFGI4Y4IGoUQeuSQ==";
+                backupKeyBag = "VkVSUwAAAAQAAAADVFlQRQAAAAQAAAABVVVJRAAAABA3inHV9cdF3IvQHNRXYGWwSE1DSwAAACgAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAV1JBUAAAAAQAAAAAU0FMVAAAABQlcERi6tJpifVFj0kF9CHEpa61RklURVIAAAAEAAAnEFVVSUQAAAAQM304zYbSTmyv6+q1OzQKXkNMQVMAAAAEAAAAC1dSQVAAAAAEAAAAA0tUWVAAAAAEAAAAAFdQS1kAAAAoVkEkJkpH1gU6UACDhsZyvwAFVAMHJrpE8oTzYJ8wz+gWwFA0Qi1TFFVVSUQAAAAQBySNuI3OS8uUmXC1OweJiUNMQVMAAAAEAAAACldSQVAAAAAEAAAAA0tUWVAAAAAEAAAAAFdQS1kAAAAovT15SeSvXLhHZ0G/dIswGk68WjbL5qm1Tq5gxYcNY8YNWNYwoBtFT1VVSUQAAAAQCXNFRRtRTIu4AvWgs4DXVENMQVMAAAAEAAAACVdSQVAAAAAEAAAAA0tUWVAAAAAEAAAAAFdQS1kAAAAogpfe0FNVV02SWH21P7t/K3EKtde/zcliy0AhOdaUuwM4xOE3HsbQG1VVSUQAAAAQjth+7XsbTtqOEOOaAmB2UUNMQVMAAAAEAAAACFdSQVAAAAAEAAAAA0tUWVAAAAAEAAAAAFdQS1kAAAAoX+QmShPZUGn9EeakfiYNLSd0fTZKiTQ+0BNbd5Lm2qi4A+n89e8ncFVVSUQAAAAQzIJAaF87SY6mVfgXSL7dUkNMQVMAAAAEAAAAB1dSQVAAAAAEAAAAA0tUWVAAAAAEAAAAAFdQS1kAAAAo7HkdWdEvgvgNfm7hVjncZJHJSFVyKPXfkz9nZKpB6IodmvkURrBw8lVVSUQAAAAQRJwq/oevQPm30SGJSMg8JUNMQVMAAAAEAAAABldSQVAAAAAEAAAAA0tUWVAAAAAEAAAAAFdQS1kAAAAoRFKLUVKWM5oFimCR/fc0rK+oQCniuP/ubg0T/OuGQt47t83gHMWb4FVVSUQAAAAQuZ4e7mwYSaqESNr5RFZg10NMQVMAAAAEAAAABVdSQVAAAAAEAAAAA0tUWVAAAAAEAAAAAFdQS1kAAAAosG+sKCJMVQNPb65BG3cSEtLankhg6ZKNvluQ/xQ1an59OkN1EA5JDlVVSUQAAAAQQVc69M4SQOKhY0YW8pJ2LENMQVMAAAAEAAAABFdSQVAAAAAEAAAAAktUWVAAAAAEAAAAAFdQS1kAAAAodfjViaYeYP6ATsyNQZ2kAnq0VuFZoOIFiiz+Y9mUaAB+GPAbDNtM31VVSUQAAAAQUNVQg1WgRGO3+9wkNpkblkNMQVMAAAAEAAAAA1dSQVAAAAAEAAAAAktUWVAAAAAEAAAAAFdQS1kAAAAoB2WgXif6XPOmqf76Zv0lYrJ9CSIsrAUM00Wo2stYGVMEuUF8aY83ClVVSUQAAAAQp8mg/NjzTl+N4RTN2Js6TkNMQVMAAAAEAAAAAldSQVAAAAAEAAAAAktUWVAAAAAEAAAAAFdQS1kAAAAo9uqlzbojfNDoT1gU7rpbPLj7+xycZ+IJiFqwyWa9R6e54HvMOqznUFVVSUQAAAAQlT2QXhW+R3uwu0/fcjX22kNMQVMAAAAEAAAAAVdSQVAAAAAEAAAAAktUWVAAAAAEAAAAAFdQS1kAAAAo1ckh/fHntDXbmX9tN6O0r7MVNKth2HtWCTY+R9cFGI4Y4IGoUQeuSQ==";
                 NSDictionary Accessibility = new NSDictionary();
                 Accessibility.Add("ClosedCaptioningEnabledByiTunes", false);
                 Accessibility.Add("InvertDisplayEnabledByiTunes", false);
@@ -200,7 +200,7 @@ namespace ZALRELIN.Device.IOS.iTunesBackup
                 lockdown.Add("com.apple.mobile.data_sync", mobile_data);
                 lockdown.Add("com.apple.mobile.iTunes.accessories", new NSDictionary());
                 lockdown.Add("com.apple.mobile.wireless_lockdown", new NSDictionary());
-                root.Add("BackupKeyBag", Convert.FromBase64String(code));
+                root.Add("BackupKeyBag", Convert.FromBase64String(backupKeyBag));
                 root.Add("Date", DateTime.Now.ToUniversalTime());
                 root.Add("IsEncrypted", false);
                 root.Add("Lockdown", lockdown);

@@ -102,10 +102,10 @@ namespace ZALRELIN.Device.IOS.iTunesBackup
             {
                 Loger.WriteLine("decode_set_log_path failed: " + ex, LogLevel.DEVICE);
             }
-            ErrorCode = iTunesEncryptDLL.decode_file_main(passWord, backupDir, saveDir, EncryptProgress);
+            ErrorCode = iTunesEncryptDLL.decode_file_main(passWord, backupDir, saveDir, DecryptProgress);
             return ErrorCode == 0;
         }
-        private void EncryptProgress(double progress)
+        private void DecryptProgress(double progress)
         {
             if (progress > 0)
             {

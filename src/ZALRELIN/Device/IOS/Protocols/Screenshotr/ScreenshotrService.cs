@@ -21,7 +21,7 @@ namespace ZALRELIN.Device.IOS.Protocols.Screenshotr
         {
             try
             {
-                byte[] catchs = null;
+                byte[] screenshotData = null;
                 Start();
                 if (Started && SendScreenshotrPacket())
                 {
@@ -35,14 +35,14 @@ namespace ZALRELIN.Device.IOS.Protocols.Screenshotr
                                 Serialization.NSDictionary retNSDict = res as Serialization.NSDictionary;
                                 if (retNSDict.ContainsKey("ScreenShotData"))
                                 {
-                                    catchs = retNSDict["ScreenShotData"] as byte[];
+                                    screenshotData = retNSDict["ScreenShotData"] as byte[];
                                 }
                             }
                         }
                     }
                 }
                 Stop();
-                return catchs;
+                return screenshotData;
             }
             catch (Exception ex)
             {
