@@ -223,8 +223,8 @@ namespace ZALRELIN.Device.IOS
                             {
                                 if (node != null && IsDeviceNodeDriverOK(node))
                                 {
-                                    IDeviceNodeInfo supportNode2 = node.Children.Find((ushort)0xFE, (ushort)1, 2, true);
-                                    IDeviceNodeInfo supportNode3 = (IDeviceNodeInfo)node.Children.Find((ushort)0xFF, (ushort)0xFF, (ushort)0x51, true);
+                                    IDeviceNodeInfo supportNode2 = node.Children.Find(0xFE, 1, 2, true);
+                                    IDeviceNodeInfo supportNode3 = node.Children.Find(0xFF, 0xFF, 0x51, true);
 
                                     if ((supportNode2 == null || IsDeviceNodeDriverOK(supportNode2))
                                         && (supportNode3 == null || IsDeviceNodeDriverOK(supportNode3)))
@@ -1024,7 +1024,7 @@ namespace ZALRELIN.Device.IOS
             {
                 if (OSUtils.IsAndroid)
                 {
-                    return (double)30 * 1024 * 1024;
+                    return 30 * 1024 * 1024;
                 }
                 return base.ReadTransferRate;
             }
@@ -1036,7 +1036,7 @@ namespace ZALRELIN.Device.IOS
             {
                 if (OSUtils.IsAndroid)
                 {
-                    return (double)30 * 1024 * 1024;
+                    return 30 * 1024 * 1024;
                 }
                 return base.ReadTransferRate;
             }

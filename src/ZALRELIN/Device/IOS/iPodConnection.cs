@@ -157,9 +157,7 @@ namespace ZALRELIN.Device.IOS
 
                         foreach (NSDictionary p in ps)
                         {
-                            recv_device r = new recv_device(p);
-
-                            rs.Add(r);
+                            rs.Add(new recv_device(p));
                         }
 
                         irecv_devices = rs;

@@ -902,8 +902,7 @@ namespace ZALRELIN.Device.IOS.Protocols
                 directory = "/";
             }
 
-            string partItem = directory;
-            AFCErrorCode err = this.Client.ReadDirectory(partItem, out ICollection<string> contents);
+            AFCErrorCode err = this.Client.ReadDirectory(directory, out ICollection<string> contents);
             if (err == AFCErrorCode.Success)
             {
                 foreach (string ctt in contents)
@@ -986,8 +985,7 @@ namespace ZALRELIN.Device.IOS.Protocols
 
         public AsyncTask GetFileTask(string sourcePath, IFileConsumer destStorage, SyncCompletedHandler completed, object userState)
         {
-            AsyncTask receiveItem = new ReceiveItem(this, sourcePath, destStorage, completed, userState);
-            return receiveItem;
+            return new ReceiveItem(this, sourcePath, destStorage, completed, userState);
         }
 
         public AsyncTask GetFile(string sourcePath, IFileConsumer destStorage, SyncCompletedHandler completed, object userState)
@@ -999,8 +997,7 @@ namespace ZALRELIN.Device.IOS.Protocols
 
         public AsyncTask GetBackupFileTask(string backupFile, string sourcePath, IFileConsumer destStorage, SyncCompletedHandler completed, object userState)
         {
-            AsyncTask receiveItem = new ReceiveBackupItem(this, backupFile, sourcePath, destStorage, completed, userState);
-            return receiveItem;
+            return new ReceiveBackupItem(this, backupFile, sourcePath, destStorage, completed, userState);
         }
 
         public AsyncTask GetBackupFile(string backupFile, string sourcePath, IFileConsumer destStorage, SyncCompletedHandler completed, object userState)
@@ -1017,8 +1014,7 @@ namespace ZALRELIN.Device.IOS.Protocols
 
         public AsyncTask PutFileTask(string destPath, IFileProvider source, SyncCompletedHandler completed, object userState)
         {
-            AsyncTask sendItem = new SendItem(this, destPath, source, completed, userState);
-            return sendItem;
+            return new SendItem(this, destPath, source, completed, userState);
         }
 
         public AsyncTask PutFile(string destPath, IFileProvider source, SyncCompletedHandler completed, object userState)

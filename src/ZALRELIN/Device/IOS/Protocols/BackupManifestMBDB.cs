@@ -100,8 +100,7 @@ namespace ZALRELIN.Device.IOS.Protocols{
                         if (System.BitConverter.ToString(buff, 0) != "6D-62-64-62-05-00")
                             throw (new Exception("bad .mbdb file"));
                         while (stream.Position < stream.Length) {
-                            var item = this.Parse(f);
-                            yield return item;
+                            yield return this.Parse(f);
                         }
                     }
                 }
@@ -392,10 +391,9 @@ namespace ZALRELIN.Device.IOS.Protocols{
             if (TimeAccess == default(DateTime)) {
                 TimeAccess = TimeModified;
             }
-            var TimeCreated = item.TimeCreated;
             this.Write(ZALRELIN.Common.BEBitConverter.GetBytes((uint)System.DateTimeUtils.ToEpoch1970(TimeModified)));
             this.Write(ZALRELIN.Common.BEBitConverter.GetBytes((uint)System.DateTimeUtils.ToEpoch1970(TimeAccess)));
-            this.Write(ZALRELIN.Common.BEBitConverter.GetBytes((uint)System.DateTimeUtils.ToEpoch1970(TimeCreated)));
+            this.Write(ZALRELIN.Common.BEBitConverter.GetBytes((uint)System.DateTimeUtils.ToEpoch1970(item.TimeCreated)));
             this.Write(ZALRELIN.Common.BEBitConverter.GetBytes((ulong)item.FileLength));
             this.Write((byte)item.ProtectionClass);
             this.Write(item.PropertyCount);

@@ -501,7 +501,6 @@ namespace ZALRELIN.Device.IOS.Protocols {
 
 
 			ICollection<string> list = ParseDownloadFiles(response);
-			int count = 0;
 			foreach (string fileName in list) {
 				if (!CanContinue)
 					break;
@@ -534,7 +533,6 @@ namespace ZALRELIN.Device.IOS.Protocols {
 						OnBeforeRestoreFile(e);
 						bool uploaded = SendFile(service, e.FileInfo);
 						OnAfterRestoreFile(e);
-						count++;
 						if (uploaded) {
 							totalRestoreFileLength += e.FileInfo.Length;
 							totalRestoreFileCount++;
@@ -622,7 +620,6 @@ namespace ZALRELIN.Device.IOS.Protocols {
 			bool success = true;
 			int remainingBytes;
 			int bytesRead;
-			int count = 0;
 			while (CanContinue && (bytesRead = service.ReceivePacket(buffer, 0, buffer.Length, out remainingBytes)) > 0) {
 				string pathName;
 				// receive device file name
@@ -663,7 +660,6 @@ namespace ZALRELIN.Device.IOS.Protocols {
 				string fileName = Encoding.UTF8.GetString(buffer, 0, bytesRead);
 
 				success &= ReceiveFile(service, pathName, fileName);
-				count++;
 			}
 
 			return success;
@@ -1011,8 +1007,6 @@ namespace ZALRELIN.Device.IOS.Protocols {
 
 		protected NSPropertyList GetInfoPList()
 		{
-			IOSInfo info = this.device.Info;
-
 			NSDictionary nd = new NSDictionary();
 			nd.Add("Build Version", this.Device.Info.BuildVersion);
 			nd.Add("Device Name", this.Device.Info.DeviceName);

@@ -332,8 +332,7 @@ namespace ZALRELIN.Device.IOS.Protocols
                 filter.Log();
             }
             RebuildMbdbFile();
-            bool result = base.OnWork(workUserState);
-            return result;
+            return base.OnWork(workUserState);
         }
         private void BuildBackupedManifest()
         {
@@ -516,8 +515,7 @@ namespace ZALRELIN.Device.IOS.Protocols
                 }
 				if (!result && !OSUtils.IsAndroid)
 				{
-					var desFile = MbdbFileBuildTask.GetBuildTask(device, path, OSUtils.IsAndroid);
-					result = this.ExecuteTask(desFile, 0);
+					result = this.ExecuteTask(MbdbFileBuildTask.GetBuildTask(device, path, OSUtils.IsAndroid), 0);
 				}
             }
             catch (Exception ex)

@@ -193,8 +193,7 @@ namespace ZALRELIN.Device.IOS.Protocols {
         public static bool Start(IAsyncTaskExecution parentTask)
         {
             bool success = false;
-			object sync = initSyncObject;
-			System.Threading.Monitor.Enter(sync);
+			System.Threading.Monitor.Enter(initSyncObject);
 			try
 			{
 				if (monitorTask != null)
@@ -234,7 +233,7 @@ namespace ZALRELIN.Device.IOS.Protocols {
 			}
 			finally
 			{
-				System.Threading.Monitor.Exit(sync);
+				System.Threading.Monitor.Exit(initSyncObject);
 			}
 
 			return success;

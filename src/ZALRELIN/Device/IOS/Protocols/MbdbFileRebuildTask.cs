@@ -180,8 +180,7 @@ namespace ZALRELIN.Device.IOS.Protocols
 			{
 				try
 				{
-					byte[] dataHashHex = ByteArrayHelper.FromHex(dataHash);
-					WriteData(dataHashHex);
+					WriteData(ByteArrayHelper.FromHex(dataHash));
 				}
 				catch
 				{

@@ -168,8 +168,7 @@ namespace ZALRELIN.Device.IOS.iTunesBackup
                                 AddFileRecord(temprecord, true);
                             }
 
-                            Dictionary<string, string> DicHashes = new Dictionary<string, string>();      
-                            AddDir(temprecord.Domain,temprecord.Path, DicHashes);
+                            AddDir(temprecord.Domain,temprecord.Path, new Dictionary<string, string>());
                         }
                     }
                 }

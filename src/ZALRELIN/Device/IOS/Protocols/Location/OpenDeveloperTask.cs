@@ -28,8 +28,7 @@ namespace ZALRELIN.Device.IOS.Protocols.Location
             {
                 Serialization.NSDictionary dict = null;
 
-                FileInfo info = new FileInfo(developerImage);
-                long disklength = info.Length;
+                long disklength = new FileInfo(developerImage).Length;
                 using (DeveloperService service = new DeveloperService(device))
                 {
                     Loger.WriteLine("Enter Developer start service ", LogLevel.Debug);
@@ -55,7 +54,7 @@ namespace ZALRELIN.Device.IOS.Protocols.Location
                                         while (position < disklength)
                                         {
                                             long remain = disklength - position;
-                                            long blocklength = (int)(remain < size ? remain : size);
+                                            long blocklength = remain < size ? remain : size;
                                             byte[] data = new byte[blocklength];
                                             int l = stream.Read(data, 0, (int)blocklength);
                                             if (l > 0 && service.SendRawPacket(data, 0, l, 0))

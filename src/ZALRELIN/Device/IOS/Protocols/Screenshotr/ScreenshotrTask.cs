@@ -29,8 +29,7 @@ namespace ZALRELIN.Device.IOS.Protocols.Screenshotr
                 if (!bOpenDeveloped && !isWorking)
                 {
                     isWorking = true;
-                    Location.DeveloperModeTask screenshotr = new Location.DeveloperModeTask(device, Location.DeveloperDo.InDeveloper, null, null);
-                    if (ExecuteTask(screenshotr, 0.9))
+                    if (ExecuteTask(new Location.DeveloperModeTask(device, Location.DeveloperDo.InDeveloper, null, null), 0.9))
                     {
                         bOpenDeveloped = true;
                     }
