@@ -61,7 +61,7 @@ namespace ZALRELIN.Device.IOS.Protocols
                             using (System.IO.Stream destinationStream = this.destStorage.Create(FileOptions.SequentialScan))
                             {
                                 created = true;
-                                AsyncTask copytask = StreamUtils.CopyToAsync(sourceStream, destinationStream, 524288);
+                                AsyncTask copytask = StreamUtils.CopyToAsync(sourceStream, destinationStream, IOSBufferConfig.DefaultReadBufferSize);
                                 result = base.ExecuteTask(copytask);
                             }
                         }
@@ -168,12 +168,12 @@ namespace ZALRELIN.Device.IOS.Protocols
                             {
                                 created = true;
                                 // 分配一块大的Buffer. 尽量在网速块的情况下把数据往设备上推，这样不至于因为网速断或者网速慢而超时
-                                int minBufferSize = 1048576;
-                                int maxBufferSize = 2097152;
+                                int minBufferSize = IOSBufferConfig.DefaultWriteBufferSize;
+                                int maxBufferSize = IOSBufferConfig.MaxWriteBufferSize;
                                 long length = source.Length;
                                 if (length > 0)
                                 {
-                                    minBufferSize = Math.Max(minBufferSize, Math.Min(maxBufferSize, (int)(length / 20 / 4096) * 4096));
+                                    minBufferSize = Math.Max(minBufferSize, Math.Min(maxBufferSize, (int)(length / IOSBufferConfig.BufferInterval / 4096) * 4096));
                                 }
 
                                 AsyncTask copytask = StreamUtils.CopyToAsync(sourceStream, destStream, minBufferSize);

@@ -284,7 +284,7 @@ namespace ZALRELIN.Device.IOS.Protocols {
 								if (ErrorText.Contains("No backup password set when required by device management")) {
 									Loger.WriteLine(ErrorText, LogLevel.Always);
 									success = false;
-									ErrorCode = 207;
+									ErrorCode = (int)AppleBackupErrorCode.NoBackupPassword;
 								}
 								
 								if (ErrorText.Contains("Invalid password when restoring encrypted backup")) {
@@ -292,7 +292,7 @@ namespace ZALRELIN.Device.IOS.Protocols {
 									success = false;
 								}
 								
-								if (ErrorCode == 205) {
+								if (ErrorCode == (int)AppleBackupErrorCode.ManifestReferencesFileNotInBackup) {
 									success = totalRestoreFileCount > 3 && receivedManifestmbdb && (source.FileExists(ManifestdbFileName) || source.FileExists(ManifestmbdbFileName));
 								}
 
