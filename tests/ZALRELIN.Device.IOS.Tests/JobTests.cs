@@ -14,7 +14,7 @@ using ZALRELIN.Serialization;
 
 namespace ZALRELIN.Device.IOS.Tests
 {
-    // One test per job of DESIGN.md section 5, run through the connection as the example host runs it.
+    // One test per job, run through the connection as the example host runs it.
     [Collection("device")]
     public class JobTests
     {
