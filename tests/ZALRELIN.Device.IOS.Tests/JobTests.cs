@@ -87,6 +87,12 @@ namespace ZALRELIN.Device.IOS.Tests
                 Assert.Equal("Fake iPhone", p.Connection.DeviceInfo.FriendlyName);
                 Assert.Equal(new Version(14, 8), p.Connection.DeviceInfo.OSVersion);
                 Assert.True((p.Connection.ConnectPrepareCheck() & DeviceConnectPrepareStatus.Ready) != 0);
+                // A wait for the media node, which this device never shows, ends when it is cancelled.
+                AsyncTask mtp = AsyncTask.NewTask<object>("mtp", (task, state) => p.Connection.WaitReady(task, WaitReadyState.WaitMtpReady, IntPtr.Zero, new ConnectionOptions()), null, null, null);
+                mtp.StartInThread();
+                p.Host.Sleep(3000);
+                mtp.Cancel();
+                Assert.True(System.Threading.Tasks.Task.Run(mtp.WaitDone).Wait(5000));
             });
         }
 
@@ -142,6 +148,12 @@ namespace ZALRELIN.Device.IOS.Tests
                 Assert.True(File.Exists(Item(dir, WaPhoto)));
                 Assert.False(File.Exists(Item(dir, Contacts)));
                 Assert.False(File.Exists(Item(dir, Phone.FileId("CameraRollDomain", "Media/DCIM/100APPLE/IMG_0001.JPG"))));
+                string apps = Path.Combine(p.Dir, "apps");
+                task = p.Connection.CustomBackup(ExpectTaskState.Created, new MutableDirectoryInfo(apps), null, null, true);
+                task.AddFilterAppId("net.whatsapp.WhatsApp");
+                Assert.True(Phone.Done(task));
+                Assert.True(File.Exists(Item(apps, WaPhoto)));
+                Assert.False(File.Exists(Item(apps, Sms)));
             });
         }
 
@@ -304,6 +316,8 @@ namespace ZALRELIN.Device.IOS.Tests
                 File.WriteAllBytes(local, data);
                 Assert.True(fs.CreateDirectory("/Test/Sub"));
                 Assert.True(fs.PutFile("/Test/a.bin", local, null, null).WaitDone());
+                Assert.True(fs.DirectoryExists("/Test/Sub"));
+                Assert.False(fs.DirectoryExists("/Test/a.bin"));
                 Assert.Equal(data, File.ReadAllBytes(Path.Combine(p.Data, "Media/Test/a.bin")));
                 Assert.Equal(data.Length, fs.GetFileInfo("/Test/a.bin").Length);
                 Assert.Equal(Convert.ToHexString(SHA1.HashData(data)), fs.GetFileHash("/Test/a.bin", System.Security.Authentication.HashAlgorithmType.Sha1), StringComparer.OrdinalIgnoreCase);

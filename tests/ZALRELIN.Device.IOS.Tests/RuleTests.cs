@@ -66,6 +66,7 @@ namespace ZALRELIN.Device.IOS.Tests
                 MBFileRecord link = items.Single(r => r.Path == "Library/link");
                 Assert.Equal((MbdbFileType.Symlink, "/var/mobile/x"), (link.FileType, link.LinkTarget));
                 Assert.Equal(MbdbFileType.Folder, items.Single(r => r.Path == "Library/SMS").FileType);
+                Assert.Equal(new FileInfo(file).Length - 6, items.Sum(r => r.Recordlen));
             }
             MBFileRecord tagged = Record("HomeDomain", "Library/tagged");
             tagged.PropertyCount = 1;

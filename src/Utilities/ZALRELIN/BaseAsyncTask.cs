@@ -131,6 +131,7 @@ namespace ZALRELIN
             {
                 // a wait nobody follows any more: release whoever still waits on it
                 this.CancelWait();
+                this.doneEvent.Close();
             }
         }
     }

@@ -26,7 +26,7 @@ namespace ZALRELIN.Serialization
 
         public override string ToString()
         {
-            return this.date.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'");
+            return this.date.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", System.Globalization.CultureInfo.InvariantCulture);
         }
     }
 }

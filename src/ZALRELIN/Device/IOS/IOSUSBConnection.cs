@@ -417,8 +417,9 @@ namespace ZALRELIN.Device.IOS
 
                 if (OSUtils.IsMacOSX)
                 {
-                    p.StartInfo.FileName = "/Applications/Utilities/Terminal.app";
-                    p.StartInfo.Arguments = cmd;
+                    p.StartInfo.FileName = "/bin/sh";
+                    p.StartInfo.ArgumentList.Add("-c");
+                    p.StartInfo.ArgumentList.Add(cmd);
                 }
 
                 p.StartInfo.UseShellExecute = false;        //是否使用操作系统shell启动
@@ -427,8 +428,9 @@ namespace ZALRELIN.Device.IOS
                 p.StartInfo.RedirectStandardError = true;   //重定向标准错误输出
                 p.StartInfo.CreateNoWindow = true;          //不显示程序窗口
                 p.Start();
+                var error = p.StandardError.ReadToEndAsync();
+                string result = p.StandardOutput.ReadToEnd() + error.Result;
                 p.WaitForExit();
-                string result = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
                 p.Close();
                 return result;
             }
@@ -1038,7 +1040,7 @@ namespace ZALRELIN.Device.IOS
                 {
                     return 30 * 1024 * 1024;
                 }
-                return base.ReadTransferRate;
+                return base.WriteTransferRate;
             }
         }
 

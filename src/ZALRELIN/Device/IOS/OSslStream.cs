@@ -87,6 +87,10 @@ namespace ZALRELIN.Device.IOS
             if (Native.SSL_CTX_use_certificate(pCtx, cert) != 1)
             {
                 Loger.WriteError("WARNING: Could not load RootCertificate");
+                Native.X509_free(cert);
+                Native.BIO_free(sslRBio);
+                Native.BIO_free(sslWBio);
+                Native.SSL_CTX_free(pCtx);
                 throw new OpenSslException();
             }
             Native.X509_free(cert);
@@ -99,6 +103,10 @@ namespace ZALRELIN.Device.IOS
             if (Native.SSL_CTX_use_RSAPrivateKey(pCtx, key) != 1)
             {
                 Loger.WriteError("WARNING: Could not load RootPrivateKey");
+                Native.RSA_free(key);
+                Native.BIO_free(sslRBio);
+                Native.BIO_free(sslWBio);
+                Native.SSL_CTX_free(pCtx);
                 throw new OpenSslException();
             }
             Native.RSA_free(key);

@@ -67,8 +67,10 @@ namespace ZALRELIN.Device.IOS
                                 if (!firstPaired)
                                 {
                                     var waitArriveTask = DeviceListener.AddWait(device.PSN, null, null);
-                                    ret = FixFirstPaired(this, waitArriveTask, options);
-                                    ((IDisposable)waitArriveTask).Dispose();
+                                    using ((IDisposable)waitArriveTask)
+                                    {
+                                        ret = FixFirstPaired(this, waitArriveTask, options);
+                                    }
                                 }
                             }
                             else if (code == LockdownErrorCode.UserDeniedPairing || code == LockdownErrorCode.Read)
@@ -83,7 +85,7 @@ namespace ZALRELIN.Device.IOS
                             connection.UpdateDeviceInfo(this);
                             ret = connection.InitMiniTunesVersion();
                         }
-                        if (this.expectState == WaitReadyState.WaitMtpReady)
+                        if (ret && this.expectState == WaitReadyState.WaitMtpReady)
                         {
                             Loger.WriteLine("WaitReadyState WaitMtpReady");
                             ret = WaitMtpReady();
@@ -400,7 +402,7 @@ namespace ZALRELIN.Device.IOS
                     if (connection.DoFixOffline(this, true))
                     {
                         int startedTime = Environment.TickCount;
-                        while (!ret && Environment.TickCount - startedTime < 60000)
+                        while (!ret && CanContinue && this.device.IsArrived && Environment.TickCount - startedTime < 60000)
                         {
                             connection.DeviceInfo.DeviceNode.Refresh(true);
                             wpd = connection.DeviceInfo.DeviceNode.WpdNode;

@@ -702,7 +702,8 @@ namespace ZALRELIN.Device.IOS.Protocols
             {
                 NSDictionary dictInfo;
                 AFCErrorCode err = this.Client.GetFileInfo(directory, out dictInfo);
-                ret = err != AFCErrorCode.NotFound && err != AFCErrorCode.InvalidArgument && dictInfo != null;
+                ret = err != AFCErrorCode.NotFound && err != AFCErrorCode.InvalidArgument && dictInfo != null
+                    && dictInfo.TryGetValue("st_ifmt", string.Empty) == "S_IFDIR";
             }
 
             return ret;
@@ -951,7 +952,7 @@ namespace ZALRELIN.Device.IOS.Protocols
 
         public void AddSendTask(AsyncTask task)
         {
-            this.receiveChannel.Add(task);
+            this.sendChannel.Add(task);
         }
 
         public ZALRELIN.Serialization.NSPropertyList ReadPlistFile(string sourcePath)

@@ -223,7 +223,7 @@ namespace ZALRELIN.Device.IOS.Protocols{
             }
 
             record.Key = BackupService.GetBackupFileId(record.Domain, record.Path);
-            record.Recordlen = nLen;
+            record.Recordlen = (int)(reader.BaseStream.Position - record.Position);
             return record;
         }
 

@@ -61,7 +61,7 @@ namespace ZALRELIN.Device.IOS.Protocols{
         }
 
         protected override bool OnWork(object workUserState) {
-            bool ret = true;
+            bool ret = device.Info.BackupWillEncryptChecked;
             if (!device.Info.BackupWillEncryptChecked) {
                 try {
                     ret = base.OnWork(workUserState);

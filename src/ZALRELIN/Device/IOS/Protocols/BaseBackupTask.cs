@@ -1037,7 +1037,7 @@ namespace ZALRELIN.Device.IOS.Protocols {
 			NSDictionary dict = new NSDictionary();
 			dict.Add("BackupState", "new");
 			dict.Add("Date", DateTime.Now.ToUniversalTime());
-			dict.Add("IsFullBackup", false);
+			dict.Add("IsFullBackup", isfullBackup);
 			dict.Add("SnapshotState", "finished");
 			dict.Add("UUID", Guid.NewGuid().ToString());
 			if(device.Info.ProductVersion.Major >= 10) {

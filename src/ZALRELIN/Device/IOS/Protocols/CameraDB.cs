@@ -110,6 +110,11 @@ namespace ZALRELIN.Device.IOS.Protocols
             }
 
             List<PhotoInfo> photos = new List<PhotoInfo>();
+            lock (assetUuids)
+            {
+                // the keys are this database's row numbers: drop those of a database read before
+                assetUuids.Clear();
+            }
             using (SQLiteCommand command = this.connection.CreateCommand())
             {
                 command.CommandText = "SELECT " + string.Join(", ", select) + " FROM " + this.assetTable + " a"

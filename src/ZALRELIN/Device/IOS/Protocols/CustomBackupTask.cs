@@ -264,6 +264,7 @@ namespace ZALRELIN.Device.IOS.Protocols
         public void AddFilterAppId(string appId)
         {
             filterAppIds[appId] = 1;
+            AddContentFilter(CustomContentTypes.None);
         }
 
         protected override void OnPreExecute()

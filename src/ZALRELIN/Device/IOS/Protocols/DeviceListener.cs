@@ -317,8 +317,15 @@ namespace ZALRELIN.Device.IOS.Protocols {
             }
             finally                
             {
-                Cleanup();
-                monitorTask = null;
+                lock (initSyncObject)
+                {
+                    // a Start after Stop may already run a new monitor: leave its devices and task alone
+                    if (monitorTask == null || monitorTask == task)
+                    {
+                        Cleanup();
+                        monitorTask = null;
+                    }
+                }
             }
             
             return success;

@@ -46,7 +46,15 @@ namespace ZALRELIN.Device.IOS.Protocols
 
             if (start > 0)
             {
-                this.Check(this.client.FileSeek(this.handle, start, SeekOrigin.Begin), "Seek");
+                try
+                {
+                    this.Check(this.client.FileSeek(this.handle, start, SeekOrigin.Begin), "Seek");
+                }
+                catch
+                {
+                    this.Dispose();
+                    throw;
+                }
             }
         }
 

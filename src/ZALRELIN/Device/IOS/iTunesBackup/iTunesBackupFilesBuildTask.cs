@@ -39,9 +39,10 @@ namespace ZALRELIN.Device.IOS.iTunesBackup
                 this.ErrorText = "iOSVersionIsLow";
                 return false;
             }
-            CrateBackupInfo();
-            CreateStatusPlist();
-            CreateBackupManifestPlist();
+            if (!CrateBackupInfo() || !CreateStatusPlist() || !CreateBackupManifestPlist())
+            {
+                return false;
+            }
             SetMbdbRecordProperties(bManifestDB, FilterRecords);
             PurplebuddyMbdbBuildTask purplebuddyTask = new PurplebuddyMbdbBuildTask(Device, bManifestDB, FilterRecords, localsource, null, null);
             ExecuteTask(purplebuddyTask, 0.0D);
@@ -118,7 +119,7 @@ namespace ZALRELIN.Device.IOS.iTunesBackup
             return appManager.GetAppInfo(appid);
         }
 
-        private void CreateBackupManifestPlist()
+        private bool CreateBackupManifestPlist()
         {
             try
             {
@@ -231,7 +232,9 @@ namespace ZALRELIN.Device.IOS.iTunesBackup
             catch (System.Exception ex)
             {
                 Loger.WriteLine("CreateManifestPlist failed: " + ex.Message, LogLevel.ERROR);
+                return false;
             }
+            return true;
         }
 
         private bool CreateStatusPlist()

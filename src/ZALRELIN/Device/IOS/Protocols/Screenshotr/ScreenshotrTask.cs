@@ -48,7 +48,7 @@ namespace ZALRELIN.Device.IOS.Protocols.Screenshotr
                 Common.Loger.WriteLine("GetScreenImage failed:", ex);
             }
             OnProgress(100);
-            return bOpenDeveloped;
+            return byImage != null;
         }
 
         public byte[] ScreenImage
